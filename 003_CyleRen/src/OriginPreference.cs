@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+namespace CyleRen {
+/// <summary>
+/// Stores the origin under the current user's registry hive and falls back to the current origin
+/// when the registry can't be read.
+/// </summary>
+static class OriginPreference {
+  private const string Key = "Software\\CyleRen\\Preferences";
+  private const string Name = "ApplicationOrigin";
+
+  private static bool ExistingProfile() {
+    try { File.GetAttributes(Product.Profile); return true; }
+    catch (FileNotFoundException) { return false; }
+    catch (DirectoryNotFoundException) { return false; }
+    catch (IOException) { return true; }
+    catch (UnauthorizedAccessException) { return true; }
+    catch (System.Security.SecurityException) { return true; }
+  }
+
+  internal static string Load() {
+    try {
+      string raw;
+      using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Key)) {
+        raw = key == null ? null : key.GetValue(Name) as string;
+      }
+      string value = Product.LaunchOrigin(raw, ExistingProfile());
+      // Writes back only when the stored value was unsupported and resolution picked the legacy
+      // origin, so that choice sticks on later launches.
+      if (!Product.SupportedOrigin(raw) && value == "https://legacy-origin.example") Save(value);
+      return value;
+    }
+    catch (IOException) { return "https://current-origin.example"; }
+    catch (UnauthorizedAccessException) { return "https://current-origin.example"; }
+    catch (System.Security.SecurityException) { return "https://current-origin.example"; }
+  }
+
+  internal static void Save(string origin) {
+    // Only supported origins are ever persisted, so Load never reads back a value this method
+    // wrote that it would reject.
+    if (!Product.SupportedOrigin(origin))
+      throw new ArgumentException("Unexpected application origin.", "origin");
+    using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Key))
+      key.SetValue(Name, origin, RegistryValueKind.String);
+  }
+}
+}
