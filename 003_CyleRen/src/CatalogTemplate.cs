@@ -11,8 +11,8 @@ namespace CyleRen {
     /// </summary>
     internal static class CatalogTemplate {
         internal const string FileName = "finkompas-categories-template.json";
-        internal const string Sha256 = "1e85c37238226f5bc67b7b18cf7fac8deabb99f407eb7113d31db7338b7f333e";
-        internal const int ByteLength = 2658;
+        internal const string Sha256 = "03d129eeebb0f9960fee2d9fc9a285c9b9497c89e785d2295fb00587021e5455";
+        internal const int ByteLength = 920;
         internal static byte[] Read() {
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("catalog-template.json")) {
                 if (stream == null) throw new InvalidDataException("Missing bundled template.");

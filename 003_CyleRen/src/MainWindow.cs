@@ -114,7 +114,7 @@ namespace CyleRen
         private void ChooseOrigin()
         {
             if (closingCheck) return;
-            bool toNew = origin == "https://previous-host.example";
+            bool toNew = origin == Product.LegacyOrigin;
             // Leaving the previous host requires a backup file that still exists, still passes
             // OriginBackup.CheckFile at the byte count recorded on download, and still has the
             // same digest. A file replaced or edited after download fails the digest comparison.
@@ -123,7 +123,7 @@ namespace CyleRen
                 MessageBox.Show("Откройте данные на прежнем адресе, затем в настройках личного хранилища скачайте зашифрованную копию. После её сохранения снова нажмите «Адрес приложения».", "Финансовый компас", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            string target = toNew ? "https://current-host.example" : "https://previous-host.example";
+            string target = toNew ? Product.CanonicalOrigin : Product.LegacyOrigin;
             string consequence = toNew
                 ? "Убедитесь, что зашифрованная копия актуальна и пароль к ней известен. После перезапуска войдите в тот же аккаунт и загрузите копию, если тариф разрешает восстановление на новом адресе. Если восстановить её не удастся, вернитесь на прежний адрес через эту же кнопку."
                 : "Откроется прежнее локальное хранилище. Изменения, сохранённые только на новом адресе, останутся в его профиле. Для переноса этих изменений сначала скачайте зашифрованную копию.";

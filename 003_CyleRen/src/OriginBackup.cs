@@ -30,7 +30,7 @@ static class OriginBackup {
       Guid vault;
       // Exactly 9 keys means no extra fields; a missing one throws KeyNotFoundException and
       // returns false.
-      return root != null && root.Count == 9 &&
+      return root != null && root.Count == 9 && json.TrimEnd().EndsWith("}", StringComparison.Ordinal) &&
         Equals(root["format"], "financial-compass-encrypted") && Equals(root["version"], 1) &&
         Guid.TryParseExact(root["vaultId"] as string, "D", out vault) &&
         Equals(root["cipher"], "AES-256-GCM") && Equals(root["kdf"], "PBKDF2-SHA256") &&

@@ -28,12 +28,12 @@ static class OriginPreference {
       string value = Product.LaunchOrigin(raw, ExistingProfile());
       // Writes back only when the stored value was unsupported and resolution picked the legacy
       // origin, so that choice sticks on later launches.
-      if (!Product.SupportedOrigin(raw) && value == "https://legacy-origin.example") Save(value);
+      if (!Product.SupportedOrigin(raw) && value == Product.LegacyOrigin) Save(value);
       return value;
     }
-    catch (IOException) { return "https://current-origin.example"; }
-    catch (UnauthorizedAccessException) { return "https://current-origin.example"; }
-    catch (System.Security.SecurityException) { return "https://current-origin.example"; }
+    catch (IOException) { return Product.CanonicalOrigin; }
+    catch (UnauthorizedAccessException) { return Product.CanonicalOrigin; }
+    catch (System.Security.SecurityException) { return Product.CanonicalOrigin; }
   }
 
   internal static void Save(string origin) {

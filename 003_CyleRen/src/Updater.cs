@@ -130,7 +130,7 @@ namespace CyleRen {
             // at another file or host.
             if (!VersionPattern.IsMatch(releaseVersion) || !VersionPattern.IsMatch(currentVersion) || !HashPattern.IsMatch(hash)
                 || fileName != "financial-compass-windows-" + releaseVersion + "-setup.exe"
-                || url != "https://updates.example/downloads/" + fileName || !Product.TrustedOrigin(url, "https://updates.example")) {
+                || url != Product.UpdateOrigin + "/downloads/" + fileName || !Product.TrustedOrigin(url, Product.UpdateOrigin)) {
                 throw new InvalidDataException("Unsafe installer metadata.");
             }
             // The pattern caps each part at three digits, so Version cannot overflow; "1.0.1"
@@ -181,7 +181,7 @@ namespace CyleRen {
             return Task.Run(() => {
                 cancellation.ThrowIfCancellationRequested();
                 if (!Enabled && !manual) return null;
-                using (HttpWebResponse response = Get("https://updates.example/releases/stable.json")) {
+                using (HttpWebResponse response = Get(Product.UpdateOrigin + "/releases/stable.json")) {
                     // ContentLength is -1 when the header is absent, so ReadBounded still enforces
                     // the limit.
                     if (response.ContentLength > MaxManifestBytes) throw new InvalidDataException("Release manifest is too large.");
@@ -283,7 +283,7 @@ namespace CyleRen {
                         payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(rsa.SignData(payload, CryptoConfig.MapNameToOID("SHA256")))
                     }));
                 };
-                const string downloadUrl = "https://updates.example/downloads/financial-compass-windows-1.0.1-setup.exe";
+                const string downloadUrl = Product.UpdateOrigin + "/downloads/financial-compass-windows-1.0.1-setup.exe";
                 string validHash = new string('a', 64);
                 byte[] valid = make("1.0.1", downloadUrl, validHash, 1024);
                 if (Verify(valid, key, "1.0.0").Version != "1.0.1" || Verify(valid, key, "1.0.1") != null || Verify(valid, key, "2.0.0") != null) {
@@ -295,9 +295,9 @@ namespace CyleRen {
                 // modulus but not its signature.
                 envelope["signature"] = Convert.ToBase64String(new byte[256]);
                 MustReject(Encoding.UTF8.GetBytes(serializer.Serialize(envelope)), key);
-                MustReject(make("1.0.1", "http://updates.example/downloads/x.exe", validHash, 1024), key);
+                MustReject(make("1.0.1", downloadUrl.Replace("https:", "http:"), validHash, 1024), key);
                 MustReject(make("1.0.1", "https://evil.example/x.exe", validHash, 1024), key);
-                MustReject(make("1.0.1", downloadUrl.Replace("https://updates.example", "https://lookalike.example"), validHash, 1024), key);
+                MustReject(make("1.0.1", downloadUrl.Replace(Product.UpdateOrigin, "https://lookalike.example"), validHash, 1024), key);
                 MustReject(make("1.0.1", downloadUrl, "bad", 1024), key);
                 // 33554433 is MaxInstallerBytes plus one.
                 MustReject(make("1.0.1", downloadUrl, validHash, 33554433), key);
