@@ -42,6 +42,15 @@ namespace CyleRen.Tests
             finally { Directory.Delete(site, true); }
         }
 
+        /// <summary>The README's test command runs as root, which Mono counts as an administrator.</summary>
+        [Fact]
+        public void AppRefusesAnAdministratorWithAMessage()
+        {
+            string output;
+            Assert.Equal(1, Support.Run("mono", "\"" + Path.Combine(Support.Bin, "DialogHost.exe") + "\" OK \"" + App + "\"", out output));
+            Assert.Contains("answered OK", output);
+        }
+
         [Theory]
         [InlineData("financial-compass-windows-1.1.1-setup.exe")]
         [InlineData("financial-compass-windows-1.0.7-setup.exe")]

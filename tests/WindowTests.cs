@@ -89,6 +89,10 @@ namespace CyleRen.Tests
                 window.Press("Запросить разрешение");
                 Support.Until(() => window.Page("result") == "Разрешение: Deny", "the permission to be denied");
 
+                window.Press("Сервер недоступен");
+                Support.Until(() => window.ErrorShown, "the error panel after a failed load");
+                window.Press("Повторить подключение");
+                Support.Until(() => !window.ErrorShown && window.Status.EndsWith("Windows 1.1.1"), "the app to load again");
                 window.Press("Ошибка сертификата");
                 Support.Until(() => window.ErrorShown, "the error panel");
                 Assert.Equal("Соединение не установлено · данные сохранены", window.Status);

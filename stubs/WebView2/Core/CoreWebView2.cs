@@ -46,7 +46,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2ScriptDialogKind { Beforeunload }
     public enum CoreWebView2PermissionState { Default, Deny }
     public enum CoreWebView2ServerCertificateErrorAction { Default, Cancel }
-    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+    public enum CoreWebView2WebErrorStatus { Unknown, ServerUnreachable, OperationCanceled }
     public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
 
     public class CoreWebView2FrameInfo { public string Source { get; internal set; } }
@@ -143,6 +143,7 @@ namespace Microsoft.Web.WebView2.Core
         internal Uri Source { get; private set; }
         /// <summary>The page's beforeunload listener calls preventDefault while this is set.</summary>
         internal bool UnsavedChanges { get; set; }
+        /// <summary>Raised when a navigation ends, so that the address box shows Source again.</summary>
         internal event Action SourceChanged;
 
         internal CoreWebView2() { }
@@ -165,16 +166,20 @@ namespace Microsoft.Web.WebView2.Core
             }
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri, IsUserInitiated = userInitiated };
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) { Complete(false); return; }
+            if (starting.Cancel) { Complete(CoreWebView2WebErrorStatus.OperationCanceled); return; }
             Source = new Uri(uri);
-            SourceChanged?.Invoke();
-            Complete(true);
+            Complete(CoreWebView2WebErrorStatus.Unknown);
         }
 
-        private void Complete(bool success)
+        /// <summary>Ends a navigation: Unknown is success, any other status a failure.</summary>
+        private void Complete(CoreWebView2WebErrorStatus status)
         {
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = success, WebErrorStatus = success ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.OperationCanceled });
+            if (Source != null) SourceChanged?.Invoke();
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = status == CoreWebView2WebErrorStatus.Unknown, WebErrorStatus = status });
         }
+
+        /// <summary>Reloading the current address fails: its server cannot be reached.</summary>
+        internal void ServerUnreachable() { Complete(CoreWebView2WebErrorStatus.ServerUnreachable); }
 
         internal void OpenWindow(string uri, bool userInitiated)
         {
@@ -201,7 +206,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             var error = new CoreWebView2ServerCertificateErrorDetectedEventArgs();
             ServerCertificateErrorDetected?.Invoke(this, error);
-            if (error.Action == CoreWebView2ServerCertificateErrorAction.Cancel) Complete(false);
+            if (error.Action == CoreWebView2ServerCertificateErrorAction.Cancel) Complete(CoreWebView2WebErrorStatus.OperationCanceled);
         }
 
         /// <summary>The page hands over a blob whose bytes are those of a local file.</summary>

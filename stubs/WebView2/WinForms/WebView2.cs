@@ -1,7 +1,8 @@
 // Stand-in for Microsoft Edge WebView2's WinForms control (Microsoft.Web.WebView2.WinForms), which
 // cannot run under Mono. In place of the web page it shows a page panel with which a person, or a
 // test, does what the page would do: follow links, open windows, load frames, hand over
-// downloads, ask permissions, meet a certificate error and keep unsaved changes.
+// downloads, ask permissions, meet a certificate error or an unreachable server and keep unsaved
+// changes.
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
@@ -37,6 +38,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 button("Скачать", () => core.Download(address.Text, file.Text)),
                 button("Запросить разрешение", () => result.Text = "Разрешение: " + core.RequestPermission()),
                 button("Ошибка сертификата", core.CertificateError),
+                button("Сервер недоступен", core.ServerUnreachable),
                 unsaved, byScript, result
             });
             Controls.Add(panel);
