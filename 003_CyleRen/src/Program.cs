@@ -10,7 +10,7 @@ namespace CyleRen {
   if(args.Length==2&&args[0]=="--verify-manifest"){Updater.VerifyManifestFile(args[1]);Console.WriteLine("WINDOWS_MANIFEST_OK: signature, pinned key, origin, installer metadata and version accepted.");return 0;}
   // Running elevated is refused with a message and exit code 1.
   var principal=new WindowsPrincipal(WindowsIdentity.GetCurrent()); if(principal.IsInRole(WindowsBuiltInRole.Administrator)){MessageBox.Show("Запустите приложение обычным способом, без «Запуск от имени администратора».","Финансовый компас");return 1;}
-  // The mutex name includes the user SID under Local\, so only one window opens per user in each
+  // The mutex name includes the user SID (the user's name under Mono, which has no SID) under Local\, so only one window opens per user in each
   // session; a second launch shows a message and exits with 0.
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);bool created;using(new System.Threading.Mutex(true,@"Local\CyleRen-"+(Type.GetType("Mono.Runtime")==null?WindowsIdentity.GetCurrent().User.Value:Environment.UserName),out created)){if(!created){MessageBox.Show("Приложение уже открыто. Используйте существующее окно.","Финансовый компас");return 0;}Application.Run(new MainWindow(OriginPreference.Load()));}return 0;
  }}
