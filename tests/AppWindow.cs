@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.WinForms;
 namespace CyleRen.Tests
 {
     /// <summary>
-    /// The app's window as Program creates it, on a UI thread of its own, driven as a person would:
+    /// The app's window as Program creates it, on the tests' UI thread, driven as a person would:
     /// the page's actions on the WebView2 stand-in's panel, the window's and dialogs' buttons.
     /// </summary>
     sealed class AppWindow : IDisposable
