@@ -73,7 +73,9 @@ namespace CyleRen.Tests
         internal bool Shows(string text) { return On(() => Control<Control>(text) != null); }
         WebView2 View { get { return Find<WebView2>(Form, c => true); } }
         internal string Source { get { return On(() => View.Source == null ? null : View.Source.AbsoluteUri); } }
-        internal string Status { get { return On(() => Form.Controls.OfType<StatusStrip>().Single().Items[1].Text); } }
+        /// <summary>The status bar: the "Адрес приложения" link, then the status.</summary>
+        StatusStrip Strip { get { return Form.Controls.OfType<StatusStrip>().Single(); } }
+        internal string Status { get { return On(() => Strip.Items[1].Text); } }
         internal string Page(string name) { return On(() => Control<Control>(name).Text); }
         internal bool ErrorShown { get { return On(() => Control<Button>("Повторить подключение").Parent.Visible); } }
 
@@ -94,7 +96,7 @@ namespace CyleRen.Tests
         internal void Press(string button) { Post(() => Control<Button>(button).PerformClick()); }
 
         /// <summary>The status bar's "Адрес приложения" link.</summary>
-        internal void ChooseOrigin() { Post(() => Form.Controls.OfType<StatusStrip>().Single().Items[0].PerformClick()); }
+        internal void ChooseOrigin() { Post(() => Strip.Items[0].PerformClick()); }
 
         internal void Download(string blob, string file)
         {

@@ -26,7 +26,8 @@ namespace CyleRen.Tests
             if (version == "1.1.1") setup111::CyleRen.Setup.Install(true); else setup107::CyleRen.Setup.Install(true);
         }
 
-        static string Target(Profile profile, string version) { return Path.Combine(profile.Data, "Programs", "CyleRen", "versions", version); }
+        static string InstallRoot(Profile profile) { return Path.Combine(profile.Data, "Programs", "CyleRen"); }
+        static string Target(Profile profile, string version) { return Path.Combine(InstallRoot(profile), "versions", version); }
 
         [Theory, MemberData(nameof(Versions))]
         public void InstallWritesTheVersionAndUninstallerThenStopsAtTheStartMenuShortcut(string version)
@@ -41,7 +42,7 @@ namespace CyleRen.Tests
                 Assert.Equal(7, payload.Count);
                 Assert.Equal(payload.Keys.OrderBy(n => n), Directory.GetFiles(Target(profile, version)).Select(Path.GetFileName).OrderBy(n => n));
                 foreach (var file in payload) Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(Target(profile, version), file.Key)));
-                Assert.Equal(File.ReadAllBytes(Installer(version).Location), File.ReadAllBytes(Path.Combine(profile.Data, "Programs", "CyleRen", "Uninstall.exe")));
+                Assert.Equal(File.ReadAllBytes(Installer(version).Location), File.ReadAllBytes(Path.Combine(InstallRoot(profile), "Uninstall.exe")));
                 using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\CyleRen")) Assert.Null(key);
             }
         }
@@ -75,7 +76,7 @@ namespace CyleRen.Tests
             Assert.False(string.IsNullOrEmpty(user), "CYLEREN_TEST_USER must name a regular user, as the README's test command sets it.");
             Support.Run("chown", "-R " + user + " \"" + profile.Root + "\"", out output);
             int code = Support.Run("runuser", "-u " + user + " -- timeout 120 env HOME=\"" + profile.Root + "\" XDG_DATA_HOME=\"" + profile.Data + "\" DISPLAY=" + Environment.GetEnvironmentVariable("DISPLAY")
-                + " mono \"" + Path.Combine(profile.Root, "DialogHost.exe") + "\" Yes,OK \"" + Path.Combine(profile.Data, "Programs", "CyleRen", "Uninstall.exe") + "\" --uninstall", out output);
+                + " mono \"" + Path.Combine(profile.Root, "DialogHost.exe") + "\" Yes,OK \"" + Path.Combine(InstallRoot(profile), "Uninstall.exe") + "\" --uninstall", out output);
             Assert.True(code == 0 && output.Contains("answered Yes") && output.Contains("answered OK"), output);
         }
     }
