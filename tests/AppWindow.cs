@@ -26,12 +26,19 @@ namespace CyleRen.Tests
         static Control StartUi()
         {
             Control marshal = null;
+            Exception failed = null;
             var ready = new ManualResetEventSlim();
-            var thread = new Thread(() => { marshal = new Control(); IntPtr handle = marshal.Handle; ready.Set(); Application.Run(); });
+            var thread = new Thread(() =>
+            {
+                try { marshal = new Control(); IntPtr handle = marshal.Handle; } catch (Exception e) { failed = e; }
+                ready.Set();
+                if (failed == null) Application.Run();
+            });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
             ready.Wait();
+            if (failed != null) throw new InvalidOperationException("No window can open on DISPLAY " + Environment.GetEnvironmentVariable("DISPLAY") + ".", failed);
             return marshal;
         }
 

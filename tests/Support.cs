@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -24,19 +25,15 @@ namespace CyleRen.Tests
             }
         }
 
-        /// <summary>Runs a program to its end and returns its exit code and what it printed.</summary>
+        /// <summary>Runs a program to its end (at most 3 minutes) and returns its exit code and what it printed.</summary>
         internal static int Run(string file, string arguments, out string output)
         {
             var start = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var process = Process.Start(start))
             {
-                string error = null;
-                var reader = new Thread(() => error = process.StandardError.ReadToEnd());
-                reader.Start();
-                output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                reader.Join();
-                output += error;
+                Task<string> printed = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+                if (!process.WaitForExit(180000)) { process.Kill(); throw new TimeoutException(file + " " + arguments + " did not end in 3 minutes."); }
+                output = printed.Result + error.Result;
                 return process.ExitCode;
             }
         }
