@@ -44,7 +44,7 @@ namespace CyleRen.Tests
 
         internal AppWindow()
         {
-            Form = (Form)Ui.Invoke((Func<Form>)(() =>
+            Form = (Form)Call(Ui, (Func<Form>)(() =>
             {
                 var window = new app::CyleRen.MainWindow(app::CyleRen.OriginPreference.Load());
                 window.FormClosed += delegate { closed = true; };
@@ -55,7 +55,15 @@ namespace CyleRen.Tests
             catch (TimeoutException) { throw new TimeoutException("No start address; the status bar says: " + Status); }
         }
 
-        internal T On<T>(Func<T> read) { return (T)Form.Invoke(read); }
+        /// <summary>Runs on the UI thread and waits for the result, two minutes at most.</summary>
+        static object Call(Control thread, Delegate action)
+        {
+            IAsyncResult call = thread.BeginInvoke(action);
+            if (!call.AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2))) throw new TimeoutException("The window's thread has been busy for 2 minutes.");
+            return thread.EndInvoke(call);
+        }
+
+        internal T On<T>(Func<T> read) { return (T)Call(Form, read); }
         /// <summary>Posts an action that may open a modal dialog, which the test then answers.</summary>
         internal void Post(Action action) { Form.BeginInvoke(action); }
         internal bool Closed { get { return closed; } }

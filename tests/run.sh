@@ -8,7 +8,7 @@ cd "$(dirname "$0")/.."
 exec 3< <(exec Xvfb -displayfd 1 -ac -screen 0 1400x1000x24 2>/tmp/cyleren-test-xvfb.log)
 xvfb=$!
 trap 'kill "$xvfb" 2>/dev/null || true' EXIT
-read -t 30 -r number <&3 || { echo "Xvfb did not start:" >&2; cat /tmp/cyleren-test-xvfb.log >&2; exit 1; }
+read -t 60 -r number <&3 || { echo "Xvfb did not start:" >&2; cat /tmp/cyleren-test-xvfb.log >&2; exit 1; }
 export DISPLAY=:$number
 export CYLEREN_TEST_USER=${CYLEREN_TEST_USER:-cyleren}
 id "$CYLEREN_TEST_USER" >/dev/null 2>&1 || useradd -m "$CYLEREN_TEST_USER"
