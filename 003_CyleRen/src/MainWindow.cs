@@ -47,7 +47,7 @@ namespace CyleRen
             BackColor = Color.FromArgb(231, 245, 237);
 
             var retry = new Button { Text = "Повторить подключение", Dock = DockStyle.Bottom, Height = 38, BackColor = Color.FromArgb(212, 236, 223), FlatStyle = FlatStyle.Flat };
-            retry.Click += delegate { if (view.CoreWebView2 != null) Navigate(StartUrl); };
+            retry.Click += async delegate { if (view.CoreWebView2 != null) Navigate(StartUrl); else await Start(); };
             errorPanel.Controls.Add(error); errorPanel.Controls.Add(retry);
 
             var strip = new StatusStrip { BackColor = Color.FromArgb(227, 241, 232), ForeColor = Color.FromArgb(43, 83, 64), SizingGrip = false };

@@ -27,8 +27,13 @@ static class OriginPreference {
       }
       string value = Product.LaunchOrigin(raw, ExistingProfile());
       // Writes back only when the stored value was unsupported and resolution picked the legacy
-      // origin, so that choice sticks on later launches.
-      if (!Product.SupportedOrigin(raw) && value == Product.LegacyOrigin) Save(value);
+      // origin, so that choice sticks on later launches. A failed write still opens that origin.
+      if (!Product.SupportedOrigin(raw) && value == Product.LegacyOrigin) {
+        try { Save(value); }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        catch (System.Security.SecurityException) { }
+      }
       return value;
     }
     catch (IOException) { return Product.CanonicalOrigin; }

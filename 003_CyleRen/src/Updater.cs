@@ -206,43 +206,52 @@ namespace CyleRen {
                 if ((File.GetAttributes(directory) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Update folder must not be a link.");
                 string destination = Path.Combine(directory, update.FileName);
                 // A previously downloaded installer is reused only after its size and hash match
-                // again; otherwise VerifyFile throws.
+                // again; otherwise it is deleted and downloaded anew.
                 if (File.Exists(destination)) {
-                    VerifyFile(destination, update);
-                    return destination;
+                    try {
+                        VerifyFile(destination, update);
+                        return destination;
+                    }
+                    catch (InvalidDataException) { File.Delete(destination); }
                 }
                 // A random partial name with CreateNew keeps two downloads from writing the same
                 // file.
                 string temporary = Path.Combine(directory, update.FileName + "." + Guid.NewGuid().ToString("N") + ".partial");
-                using (HttpWebResponse response = Get(update.Url)) {
-                    // Without a Content-Length header the value is -1, which never matches a
-                    // positive signed size.
-                    if (response.ContentLength != update.Size) throw new InvalidDataException("Installer length mismatch.");
-                    long copied = 0;
-                    using (Stream source = response.GetResponseStream())
-                    using (FileStream target = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                        byte[] chunk = new byte[65536];
-                        int count;
-                        while ((count = source.Read(chunk, 0, chunk.Length)) > 0) {
-                            cancellation.ThrowIfCancellationRequested();
-                            // Turning automatic updates off mid-download stops a background
-                            // transfer; a manual one continues.
-                            if (!Enabled && !manual) throw new OperationCanceledException();
-                            copied += count;
-                            if (copied > update.Size) throw new InvalidDataException("Installer exceeded its signed size.");
-                            target.Write(chunk, 0, count);
+                // A failed or cancelled download deletes its partial file.
+                try {
+                    using (HttpWebResponse response = Get(update.Url)) {
+                        // Without a Content-Length header the value is -1, which never matches a
+                        // positive signed size.
+                        if (response.ContentLength != update.Size) throw new InvalidDataException("Installer length mismatch.");
+                        long copied = 0;
+                        using (Stream source = response.GetResponseStream())
+                        using (FileStream target = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
+                            byte[] chunk = new byte[65536];
+                            int count;
+                            while ((count = source.Read(chunk, 0, chunk.Length)) > 0) {
+                                cancellation.ThrowIfCancellationRequested();
+                                // Turning automatic updates off mid-download stops a background
+                                // transfer; a manual one continues.
+                                if (!Enabled && !manual) throw new OperationCanceledException();
+                                copied += count;
+                                if (copied > update.Size) throw new InvalidDataException("Installer exceeded its signed size.");
+                                target.Write(chunk, 0, count);
+                            }
+                            if (copied != update.Size) throw new InvalidDataException("Incomplete installer.");
                         }
-                        if (copied != update.Size) throw new InvalidDataException("Incomplete installer.");
                     }
+                    // The hash is checked before the move, so the final name only ever holds a
+                    // verified installer.
+                    VerifyFile(temporary, update);
+                    cancellation.ThrowIfCancellationRequested();
+                    if (!Enabled && !manual) throw new OperationCanceledException();
+                    // Throws if a file appeared at destination after the earlier check.
+                    File.Move(temporary, destination);
                 }
-                // The hash is checked before the move, so the final name only ever holds a
-                // verified installer.
-                VerifyFile(temporary, update);
-                cancellation.ThrowIfCancellationRequested();
-                if (!Enabled && !manual) throw new OperationCanceledException();
-                // Throws if a file appeared at destination after the earlier check; the partial
-                // file is left behind.
-                File.Move(temporary, destination);
+                catch (Exception) {
+                    File.Delete(temporary);
+                    throw;
+                }
                 return destination;
             }, cancellation);
         }
