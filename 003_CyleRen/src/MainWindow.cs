@@ -51,7 +51,7 @@ namespace CyleRen
             errorPanel.Controls.Add(error); errorPanel.Controls.Add(retry);
 
             var strip = new StatusStrip { BackColor = Color.FromArgb(227, 241, 232), ForeColor = Color.FromArgb(43, 83, 64), SizingGrip = false };
-            var originLink = new ToolStripStatusLabel("Адрес приложения") { IsLink = true, LinkBehavior = System.Windows.Forms.LinkBehavior.HoverUnderline };
+            var originLink = new ToolStripStatusLabel("Адрес приложения") { IsLink = true, LinkBehavior = LinkBehavior.HoverUnderline };
             originLink.Click += delegate { ChooseOrigin(); };
             strip.Items.Add(originLink); strip.Items.Add(status);
             view.Dock = DockStyle.Fill;
@@ -232,7 +232,7 @@ namespace CyleRen
             try
             {
                 byte[] bytes = CatalogTemplate.Read();
-                using (var dialog = new SaveFileDialog { Title = "Сохранить шаблон статей", Filter = "Шаблон статей (*.json)|*.json", DefaultExt = "json", AddExtension = true, OverwritePrompt = true, FileName = "finkompas-categories-template.json" })
+                using (var dialog = new SaveFileDialog { Title = "Сохранить шаблон статей", Filter = "Шаблон статей (*.json)|*.json", DefaultExt = "json", AddExtension = true, OverwritePrompt = true, FileName = CatalogTemplate.FileName })
                 {
                     if (dialog.ShowDialog(this) != DialogResult.OK) return;
                     // The dialog's AddExtension setting can still return other extensions. The
@@ -296,7 +296,7 @@ namespace CyleRen
             catch (WebView2RuntimeNotFoundException)
             {
                 ShowError("Не найдена среда Microsoft Edge WebView2. Установите её с официального сайта Microsoft, затем снова откройте программу.\n\nhttps://developer.microsoft.com/en-us/microsoft-edge/webview2/#download-section");
-                if (MessageBox.Show("Открыть официальную страницу Microsoft WebView2 в обычном браузере? Установка не запускается автоматически.", "Финансовый компас", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) Process.Start(new ProcessStartInfo("https://developer.microsoft.com/en-us/microsoft-edge/webview2/#download-section") { UseShellExecute = true });
+                if (MessageBox.Show("Открыть официальную страницу Microsoft WebView2 в обычном браузере? Установка не запускается автоматически.", "Финансовый компас", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) Process.Start(new ProcessStartInfo(Product.RuntimeUrl) { UseShellExecute = true });
             }
             catch (Exception)
             {
@@ -386,7 +386,7 @@ namespace CyleRen
                 if (!e.IsSuccess) ShowError("Сервер недоступен, а офлайн-оболочка ещё не готова. Для первого входа подключитесь к интернету и повторите подключение. Данные профиля не удалены.");
                 else status.Text = "Защищённое подключение · " + new Uri(origin).Host + " · Windows 1.1.1";
             };
-            core.DownloadStarting += new EventHandler<CoreWebView2DownloadStartingEventArgs>(BackupDownload);
+            core.DownloadStarting += BackupDownload;
         }
 
         private void BackupDownload(object sender, CoreWebView2DownloadStartingEventArgs e)
@@ -399,7 +399,7 @@ namespace CyleRen
             // The 16 MB limit is checked here against the size the server reports, and checked
             // again while bytes arrive. A missing or false Content-Length gets past the first
             // check but not the second.
-            if (!Product.BackupDownloadAllowed(view.Source == null ? "" : view.Source.AbsoluteUri, operation.Uri, e.ResultFilePath, origin) || operation.TotalBytesToReceive > 16 * 1024 * 1024)
+            if (!Product.BackupDownloadAllowed(view.Source == null ? "" : view.Source.AbsoluteUri, operation.Uri, e.ResultFilePath, origin) || operation.TotalBytesToReceive > Product.MaxDownloadBytes)
             { status.Text = "Скачивание заблокировано: разрешены только зашифрованные JSON-копии до 16 МБ"; return; }
             using (var dialog = new SaveFileDialog { Title = "Сохранить зашифрованную копию", Filter = "Зашифрованная копия (*.json)|*.json", DefaultExt = "json", AddExtension = true, OverwritePrompt = true, FileName = "financial-compass-encrypted-" + DateTime.Now.ToString("yyyy-MM-dd") + ".json" })
             {
@@ -409,7 +409,7 @@ namespace CyleRen
                 // switching to the new address needs this download to complete and pass the check.
                 string path = dialog.FileName; verifiedBackup = null; verifiedBackupDigest = null; e.ResultFilePath = path; e.Cancel = false;
                 operation.BytesReceivedChanged += delegate(object sender2, object e2)
-                { if (operation.BytesReceived > 16 * 1024 * 1024) { operation.Cancel(); status.Text = "Копия превышает 16 МБ. Скачивание остановлено; возможный неполный файл не импортируйте."; } };
+                { if (operation.BytesReceived > Product.MaxDownloadBytes) { operation.Cancel(); status.Text = "Копия превышает 16 МБ. Скачивание остановлено; возможный неполный файл не импортируйте."; } };
                 operation.StateChanged += delegate(object sender2, object e2)
                 {
                     if (operation.State == CoreWebView2DownloadState.Completed)
@@ -444,7 +444,7 @@ namespace CyleRen
                 string stage = Path.Combine(cacheDirectory, "finkompas-reserve-" + Guid.NewGuid().ToString("N") + ".png");
                 e.ResultFilePath = stage; e.Cancel = false;
                 operation.BytesReceivedChanged += delegate(object sender2, object e2)
-                { if (operation.BytesReceived > 5 * 1024 * 1024) { operation.Cancel(); status.Text = "Картинка больше 5 МБ. Скачивание остановлено."; } };
+                { if (operation.BytesReceived > Product.MaxAchievementBytes) { operation.Cancel(); status.Text = "Картинка больше 5 МБ. Скачивание остановлено."; } };
                 operation.StateChanged += delegate(object sender2, object e2)
                 {
                     if (operation.State == CoreWebView2DownloadState.Completed)
@@ -453,7 +453,7 @@ namespace CyleRen
                         {
                             // The staged file is checked for size and link status again after
                             // download, because the server-reported size was not trusted.
-                            if (!File.Exists(stage) || (File.GetAttributes(stage) & FileAttributes.ReparsePoint) != 0 || new FileInfo(stage).Length > 5 * 1024 * 1024) throw new InvalidDataException();
+                            if (!File.Exists(stage) || (File.GetAttributes(stage) & FileAttributes.ReparsePoint) != 0 || new FileInfo(stage).Length > Product.MaxAchievementBytes) throw new InvalidDataException();
                             byte[] staged = Product.ReadAchievementPngFile(stage);
                             // The link check is repeated just before the copy, since the
                             // destination could have changed while the download ran.

@@ -43,7 +43,7 @@ static class OriginBackup {
 
   internal static bool CheckFile(string path, long downloaded, out string digest) {
     digest = null;
-    if (downloaded <= 0 || downloaded > 16777216) return false;
+    if (downloaded <= 0 || downloaded > Product.MaxDownloadBytes) return false;
     try {
       // Reparse points such as symlinks are refused, so only the downloaded file itself is read.
       if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) return false;

@@ -16,7 +16,7 @@ namespace CyleRen {
   internal const long MaxDownloadBytes=16*1024*1024L;
   internal const int MaxAchievementBytes=5*1024*1024;
   internal static readonly string[] BundleFiles={"CyleRen.exe","CyleRen.exe.config","Microsoft.Web.WebView2.Core.dll","Microsoft.Web.WebView2.WinForms.dll","WebView2Loader.dll","WebView2-LICENSE.txt","README.md"};
-  internal static bool SupportedOrigin(string origin){return origin=="https://planner.old-host.example"||origin==CanonicalOrigin;}
+  internal static bool SupportedOrigin(string origin){return origin==LegacyOrigin||origin==CanonicalOrigin;}
   /// <summary>
   /// A saved origin is kept only if supported. Otherwise an existing profile falls back to the
   /// legacy origin and a fresh install gets the canonical one, e.g. (null,true) gives the legacy
@@ -24,7 +24,7 @@ namespace CyleRen {
   /// </summary>
   internal static string LaunchOrigin(string saved,bool existingProfile){
    if(SupportedOrigin(saved))return saved;
-   return existingProfile?"https://planner.old-host.example":CanonicalOrigin;
+   return existingProfile?LegacyOrigin:CanonicalOrigin;
   }
   internal static string InstallRoot{get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","CyleRen");}}
   internal static string Profile{get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"CyleRen","WebView2");}}
@@ -85,7 +85,7 @@ namespace CyleRen {
   }
   internal static bool AchievementDownloadAllowed(string source,string download,string suggestedPath,string mime,ulong?size,string origin){
    // The size limit applies only when a size is reported; a null size passes this check.
-   if(!TrustedOrigin(source,origin)||new Uri(source).AbsolutePath!="/app"||!string.Equals(mime,"image/png",StringComparison.OrdinalIgnoreCase)||download==null||!download.StartsWith("blob:"+origin+"/",StringComparison.Ordinal)||(size.HasValue&&size.Value>5u*1024u*1024u))return false;
+   if(!TrustedOrigin(source,origin)||new Uri(source).AbsolutePath!="/app"||!string.Equals(mime,"image/png",StringComparison.OrdinalIgnoreCase)||download==null||!download.StartsWith("blob:"+origin+"/",StringComparison.Ordinal)||(size.HasValue&&size.Value>MaxAchievementBytes))return false;
    foreach(string s in new[]{origin+"/app",origin+":443/app"}){
     if(source!=s&&!source.StartsWith(s+"?",StringComparison.Ordinal)&&!source.StartsWith(s+"#",StringComparison.Ordinal))continue;
     string id=download.Substring(("blob:"+origin+"/").Length);
@@ -106,8 +106,8 @@ namespace CyleRen {
   internal static void ValidateAchievementPng(byte[] bytes){
    byte[] signature=new byte[]{137,80,78,71,13,10,26,10};
    // The minimum length is the 8-byte signature plus IHDR (12 framing + 13 data), one IDAT frame
-   // and IEND (12 each); the 5 MiB cap matches MaxAchievementBytes and ReadAchievementPngFile.
-   if(bytes==null||bytes.Length<8+12+13+12+12||bytes.Length>5*1024*1024||!signature.SequenceEqual(bytes.Take(8)))throw new InvalidDataException("PNG signature/size");
+   // and IEND (12 each); the 5 MiB cap is MaxAchievementBytes, as in ReadAchievementPngFile.
+   if(bytes==null||bytes.Length<8+12+13+12+12||bytes.Length>MaxAchievementBytes||!signature.SequenceEqual(bytes.Take(8)))throw new InvalidDataException("PNG signature/size");
    int pos=8;int count=0;bool ihdr=false,idat=false;
    // At most 1024 chunks are examined; a file that still has not reached IEND by then falls
    // through to "PNG missing end".
@@ -143,7 +143,7 @@ namespace CyleRen {
    // Symbolic links and junctions are refused before opening, so only a plain file is read.
    if((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("PNG link");
    using(var input=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){
-    if(input.Length<1||input.Length>5*1024*1024)throw new InvalidDataException("PNG length");
+    if(input.Length<1||input.Length>MaxAchievementBytes)throw new InvalidDataException("PNG length");
     byte[] bytes=new byte[(int)input.Length];int read=0;
     while(read<bytes.Length){int n=input.Read(bytes,read,bytes.Length-read);if(n<1)throw new InvalidDataException("PNG truncated");read+=n;}
     // Reading one more byte catches a file that grew after Length was taken; the buffer must hold
@@ -186,7 +186,7 @@ namespace CyleRen {
     if(!AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-20261013.png","image/png",100,LegacyOrigin))throw new Exception("Achievement rejected.");
     foreach(string source in new[]{"https://evil.example/app","https://planner.old-host.example/login","https://planner.old-host.example/%61pp","https://planner.old-host.example/a/../app"})if(AchievementDownloadAllowed(source,blob,"finkompas-reserve-ok.png","image/png",100,LegacyOrigin))throw new Exception("Unsafe achievement source.");
     foreach(string name in new[]{"finkompas-reserve-.png","finkompas-reserve-x.json","finance.png","finkompas-reserve-a_b.png"})if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,name,"image/png",100,LegacyOrigin))throw new Exception("Unsafe achievement name.");
-    if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","application/json",100,LegacyOrigin)||AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","image/png",5u*1024u*1024u+1,LegacyOrigin))throw new Exception("Unsafe achievement type/size.");
+    if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","application/json",100,LegacyOrigin)||AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","image/png",MaxAchievementBytes+1,LegacyOrigin))throw new Exception("Unsafe achievement type/size.");
     AchievementPngTests();
     MigrationPolicyTests();
    // Returns a fixed count; failures are reported by thrown exceptions instead.
@@ -218,7 +218,7 @@ namespace CyleRen {
    byte[]crc=(byte[])valid.Clone();crc[45]^=1;
    // Widths 0 and 4097 break the IHDR bounds, a trailing byte breaks the IEND position rule, and
    // the last buffer is one byte over the size cap.
-   foreach(byte[] invalid in new[]{crc,PngFixture(0),PngFixture(4097),valid.Concat(new byte[]{0}).ToArray(),new byte[5*1024*1024+1]}){try{ValidateAchievementPng(invalid);throw new Exception("Invalid PNG accepted.");}catch(InvalidDataException){}}
+   foreach(byte[] invalid in new[]{crc,PngFixture(0),PngFixture(4097),valid.Concat(new byte[]{0}).ToArray(),new byte[MaxAchievementBytes+1]}){try{ValidateAchievementPng(invalid);throw new Exception("Invalid PNG accepted.");}catch(InvalidDataException){}}
   }
  }
 }

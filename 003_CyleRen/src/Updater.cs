@@ -188,9 +188,8 @@ namespace CyleRen {
                     using (Stream stream = response.GetResponseStream()) {
                         byte[] bytes = ReadBounded(stream, MaxManifestBytes);
                         cancellation.ThrowIfCancellationRequested();
-                        // The current version is fixed here and must match the product version for
-                        // comparisons to be right.
-                        return Verify(bytes, EmbeddedKey(), "1.1.1");
+                        // Only a release newer than this program's own version is offered.
+                        return Verify(bytes, EmbeddedKey(), Product.Version);
                     }
                 }
             }, cancellation);
@@ -308,8 +307,7 @@ namespace CyleRen {
                 MustReject(make("1.0.1", "https://evil.example/x.exe", validHash, 1024), key);
                 MustReject(make("1.0.1", downloadUrl.Replace(Product.UpdateOrigin, "https://lookalike.example"), validHash, 1024), key);
                 MustReject(make("1.0.1", downloadUrl, "bad", 1024), key);
-                // 33554433 is MaxInstallerBytes plus one.
-                MustReject(make("1.0.1", downloadUrl, validHash, 33554433), key);
+                MustReject(make("1.0.1", downloadUrl, validHash, MaxInstallerBytes + 1), key);
                 // A leading zero is outside VersionPattern.
                 MustReject(make("01.0.1", downloadUrl, validHash, 1024), key);
                 MustReject(new byte[MaxManifestBytes + 1], key);
