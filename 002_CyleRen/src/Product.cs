@@ -89,15 +89,15 @@ namespace CyleRen {
   }
   internal static bool AchievementDownloadAllowed(string source, string download, string suggestedPath, string mime, ulong? size, string origin) {
    // A null size is accepted here. When a size is known, it must be at most 5242880 bytes.
-   if(!TrustedOrigin(source,origin) || new Uri(source).AbsolutePath!="/app" || !string.Equals(mime,"image/png",StringComparison.OrdinalIgnoreCase) || download==null || !download.StartsWith("blob:"+origin+"/",StringComparison.Ordinal) || (size.HasValue && size.Value>(ulong)MaxAchievementBytes))return false;
+   if(!TrustedOrigin(source,origin) || new Uri(source).AbsolutePath!="/app" || !string.Equals(mime,"image/png",StringComparison.OrdinalIgnoreCase) || download==null || !download.StartsWith("blob:"+origin+"/",StringComparison.Ordinal) || (size.HasValue && size.Value>MaxAchievementBytes))return false;
    string app=origin+"/app", explicitPort=origin+":443/app";
    if(!(source==app || source.StartsWith(app+"?",StringComparison.Ordinal) || source.StartsWith(app+"#",StringComparison.Ordinal) ||
     source==explicitPort || source.StartsWith(explicitPort+"?",StringComparison.Ordinal) || source.StartsWith(explicitPort+"#",StringComparison.Ordinal)))return false;
-   string id=download.Substring(("blob:"+origin+"/").Length), n=suggestedPath ?? "";
+   string id=download.Substring(("blob:"+origin+"/").Length);
    // Unlike the backup rule, the blob id must be the plain 8-4-4-4-12 hex form. The name part must
    // be 1 to 80 letters, digits or hyphens.
-   return !Regex.IsMatch(id,@"\A[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\z") ? false :
-    Regex.IsMatch(Path.GetFileName(n),@"\Afinkompas-reserve-[A-Za-z0-9-]{1,80}\.png\z");
+   return Regex.IsMatch(id,@"\A[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\z") &&
+    Regex.IsMatch(Path.GetFileName(suggestedPath ?? ""),@"\Afinkompas-reserve-[A-Za-z0-9-]{1,80}\.png\z");
   }
   /// <summary>
   /// Reads a big-endian 32-bit value. The caller must ensure that offset+3 is in bounds.
@@ -133,7 +133,7 @@ namespace CyleRen {
      uint width=PngUint(bytes,dataOffset), height=PngUint(bytes,dataOffset+4);
      // The checks are width and height in 1..4096, bit depth 8, colour type 2 or 6, and
      // compression, filter and interlace bytes all zero. Any other IHDR is refused.
-     if(width<1||height<1||width>4096||height>4096||(ulong)width*(ulong)height>16777216UL||bytes[dataOffset+8]!=8||(bytes[dataOffset+9]!=2&&bytes[dataOffset+9]!=6)||bytes[dataOffset+10]!=0||bytes[dataOffset+11]!=0||bytes[dataOffset+12]!=0)throw new InvalidDataException("PNG pixels");
+     if(width<1||height<1||width>4096||height>4096||(ulong)width*height>16777216UL||bytes[dataOffset+8]!=8||(bytes[dataOffset+9]!=2&&bytes[dataOffset+9]!=6)||bytes[dataOffset+10]!=0||bytes[dataOffset+11]!=0||bytes[dataOffset+12]!=0)throw new InvalidDataException("PNG pixels");
      header=true;
     } else {
      if(type=="IHDR")throw new InvalidDataException("PNG repeated header");
@@ -153,8 +153,7 @@ namespace CyleRen {
   // reject every decoder-visible structural error before HTML receives a blob.
   internal static byte[] ReadAchievementPngFile(string path) {
    // Attributes are read right before the stream is opened, and a reparse point is refused.
-   FileAttributes attrs=File.GetAttributes(path);
-   if((attrs&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("PNG link");
+   if((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("PNG link");
    byte[] bytes;
    using(FileStream stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){
     // The length is limited to 1..5242880, so the cast to int below cannot overflow.
@@ -199,7 +198,7 @@ namespace CyleRen {
    string[] mustNotRequestFromUnownedApp={"","https://primary.example/app","https://legacy.example/login","https://legacy.example/card/x","https://legacy.example/app/","https://legacy.example/a/../app","https://legacy.example/%61pp","https://evil.example/app"};
    foreach(string source in mustNotRequestFromUnownedApp)
     if(ReserveCardRequestAllowed(cert,true,source,LegacyOrigin))throw new Exception("Unsafe certificate source.");
-   string b=LegacyOrigin+"/", blob="blob:"+b+Guid.NewGuid();
+   string blob="blob:"+LegacyOrigin+"/"+Guid.NewGuid();
    if(!BackupDownloadAllowed(LegacyOrigin+"/app",blob,"financial-compass-encrypted-2026-10-02.json",LegacyOrigin))throw new Exception("Backup rejected.");
    if(BackupDownloadAllowed("https://evil.example/app",blob,"financial-compass-encrypted-x.json",LegacyOrigin) || BackupDownloadAllowed(LegacyOrigin+"/app","blob:https://evil.example/"+Guid.NewGuid(),"financial-compass-encrypted-x.json",LegacyOrigin) || BackupDownloadAllowed(LegacyOrigin+"/app",blob,"test.html",LegacyOrigin) || BackupDownloadAllowed(LegacyOrigin+"/app",blob,"financial-compass-encrypted-x.exe",LegacyOrigin))throw new Exception("Unsafe download accepted.");
    string[] badNames={"../CyleRen.exe","C:\\CyleRen.exe","sub/CyleRen.exe","unknown.dll"};
@@ -221,10 +220,10 @@ namespace CyleRen {
    // download exception.
    if (BackupDownloadAllowed(LegacyOrigin + "/app", blob, "finkompas-categories-template.json", LegacyOrigin)) throw new Exception("Plaintext template export must not broaden blob downloads.");
    if(!AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-20261013.png","image/png",100UL,LegacyOrigin))throw new Exception("Achievement rejected.");
-   string[] badAch={"https://evil.example/app","https://legacy.example/login","https://legacy.example/%61pp","https://legacy.example/a/../app"};
-   foreach(string u in badAch)if(AchievementDownloadAllowed(u,blob,"finkompas-reserve-ok.png","image/png",100UL,LegacyOrigin))throw new Exception("Unsafe achievement source.");
+   string[] badAchievementSources={"https://evil.example/app","https://legacy.example/login","https://legacy.example/%61pp","https://legacy.example/a/../app"};
+   foreach(string u in badAchievementSources)if(AchievementDownloadAllowed(u,blob,"finkompas-reserve-ok.png","image/png",100UL,LegacyOrigin))throw new Exception("Unsafe achievement source.");
    foreach(string name in new[]{"finkompas-reserve-.png","finkompas-reserve-x.json","finance.png","finkompas-reserve-a_b.png"})if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,name,"image/png",100UL,LegacyOrigin))throw new Exception("Unsafe achievement name.");
-   if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","application/json",100UL,LegacyOrigin) || AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","image/png",5UL*1024*1024+1,LegacyOrigin))throw new Exception("Unsafe achievement type/size.");
+   if(AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","application/json",100UL,LegacyOrigin) || AchievementDownloadAllowed(LegacyOrigin+"/app",blob,"finkompas-reserve-ok.png","image/png",MaxAchievementBytes+1,LegacyOrigin))throw new Exception("Unsafe achievement type/size.");
    AchievementPngTests();
    MigrationPolicyTests();
    return 75;
@@ -270,7 +269,7 @@ namespace CyleRen {
    byte[] wrongCrc=(byte[])valid.Clone(); wrongCrc[45]^=1;
    // The cases cover a bad CRC, a width of 0, a width of 4097, one trailing byte after IEND, and a
    // zero-filled buffer one byte over 5 MiB.
-   byte[][] invalid={wrongCrc,PngFixture(0),PngFixture(4097),valid.Concat(new byte[]{0}).ToArray(),new byte[5*1024*1024+1]};
+   byte[][] invalid={wrongCrc,PngFixture(0),PngFixture(4097),valid.Concat(new byte[]{0}).ToArray(),new byte[MaxAchievementBytes+1]};
    foreach(byte[] image in invalid) try { ValidateAchievementPng(image); throw new Exception("Invalid PNG accepted."); } catch(InvalidDataException) {}
   }
  }

@@ -26,17 +26,15 @@ namespace CyleRen
             if (args.Length == 1 && args[0] == "--self-test")
             {
                 Product.PolicyTests();
-                var p = LoadPayload();
                 // A payload with fewer files than the allowlist fails the self-test.
-                if (p.Count != Product.BundleFiles.Length) throw new Exception("Missing payload files.");
+                if (LoadPayload().Count != Product.BundleFiles.Length) throw new Exception("Missing payload files.");
                 Console.WriteLine("WINDOWS_SETUP_OK: embedded file hashes, exact allowlist and path checks passed; no installation performed.");
                 return 0;
             }
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
             // Install and removal are per user. Running elevated would write into the
             // administrator's profile, so it is refused.
-            var admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
-            if (admin) { MessageBox.Show("Установка и удаление выполняются для текущего пользователя без прав администратора. Запустите файл обычным способом.", "Финансовый компас"); return 1; }
+            if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) { MessageBox.Show("Установка и удаление выполняются для текущего пользователя без прав администратора. Запустите файл обычным способом.", "Финансовый компас"); return 1; }
             if (args.Length == 1 && args[0] == "--uninstall") { if (MessageBox.Show("Удалить программу? Зашифрованное хранилище, профиль и ваши копии останутся на устройстве.\n\nСначала закройте приложение и сохраните резервную копию. Профиль автоматически не удаляется.", "Финансовый компас", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes) { try { Uninstall(); } catch (Exception ex) { MessageBox.Show("Не удалось завершить удаление: " + ex.Message + "\nФинансовые данные не удалены.", "Финансовый компас"); return 1; } } return 0; }
             // Any other argument exits with code 2 without showing a window.
             if (args.Length != 0) return 2;
@@ -67,7 +65,7 @@ namespace CyleRen
                         // 8 MiB, or a sum over 16 MiB, stops loading before its bytes are read.
                         // For example, two 8 MiB entries are exactly 16 MiB and pass, but one more
                         // byte fails.
-                        if (!Product.KnownBundleName(e.FullName) || files.ContainsKey(e.FullName) || e.Length < 0 || e.Length > 8388608L || (total += e.Length) > 16777216L) throw new Exception("Unsafe installation payload.");
+                        if (!Product.KnownBundleName(e.FullName) || files.ContainsKey(e.FullName) || e.Length < 0 || e.Length > 8388608L || (total += e.Length) > Product.MaxDownloadBytes) throw new Exception("Unsafe installation payload.");
                         byte[] bytes = new byte[(int)e.Length];
                         using (var input = e.Open())
                         {
@@ -106,7 +104,7 @@ namespace CyleRen
         {
             AssertInstallRoot();
             var payload = LoadPayload();
-            string versions = Path.Combine(Product.InstallRoot, "versions"), target = Path.Combine(versions, "1.1.1");
+            string versions = Path.Combine(Product.InstallRoot, "versions"), target = Path.Combine(versions, Product.Version);
             Directory.CreateDirectory(versions);
             // An existing copy of this version is never overwritten. It is reused only if every
             // payload file is present and matches byte for byte.
@@ -138,7 +136,7 @@ namespace CyleRen
             CreateShortcut(Shortcut, exe); if (desktop) CreateShortcut(DesktopShortcut, exe);
             // NoModify and NoRepair hide those actions in the system list, since this program only
             // supports removal.
-            using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)) { key.SetValue("DisplayName", "Финансовый компас"); key.SetValue("DisplayVersion", "1.1.1"); key.SetValue("Publisher", "Example Publisher"); key.SetValue("InstallLocation", Product.InstallRoot); key.SetValue("DisplayIcon", exe); key.SetValue("UninstallString", "\"" + uninstall + "\" --uninstall"); key.SetValue("URLInfoAbout", "https://publisher.example"); key.SetValue("NoModify", 1, RegistryValueKind.DWord); key.SetValue("NoRepair", 1, RegistryValueKind.DWord); }
+            using (var key = Registry.CurrentUser.CreateSubKey(UninstallKey)) { key.SetValue("DisplayName", "Финансовый компас"); key.SetValue("DisplayVersion", Product.Version); key.SetValue("Publisher", "Example Publisher"); key.SetValue("InstallLocation", Product.InstallRoot); key.SetValue("DisplayIcon", exe); key.SetValue("UninstallString", "\"" + uninstall + "\" --uninstall"); key.SetValue("URLInfoAbout", "https://publisher.example"); key.SetValue("NoModify", 1, RegistryValueKind.DWord); key.SetValue("NoRepair", 1, RegistryValueKind.DWord); }
         }
         static void Uninstall()
         {
@@ -147,7 +145,7 @@ namespace CyleRen
             // Removal runs only from the installed Uninstall.exe. This ties it to the registration
             // written by Install.
             if (!string.Equals(current, Path.Combine(Product.InstallRoot, "Uninstall.exe"), StringComparison.OrdinalIgnoreCase)) throw new Exception("Запустите удаление из списка установленных приложений.");
-            var payload = LoadPayload(); string target = Path.Combine(Product.InstallRoot, "versions", "1.1.1");
+            var payload = LoadPayload(); string target = Path.Combine(Product.InstallRoot, "versions", Product.Version);
             if (Directory.Exists(target))
             {
                 if ((File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0) throw new Exception("Version directory is a link.");
@@ -211,7 +209,7 @@ namespace CyleRen
             var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 70, Padding = new Padding(20), FlowDirection = FlowDirection.RightToLeft };
             var install = new Button { Text = "Установить", AutoSize = true }; var close = new Button { Text = "Закрыть", AutoSize = true }; var edge = new Button { Text = "WebView2 Microsoft", AutoSize = true };
             close.Click += delegate { Close(); };
-            edge.Click += delegate { Process.Start(new ProcessStartInfo("https://developer.microsoft.com/en-us/microsoft-edge/webview2/#download-section") { UseShellExecute = true }); };
+            edge.Click += delegate { Process.Start(new ProcessStartInfo(Product.RuntimeUrl) { UseShellExecute = true }); };
             // The button is disabled while installing to prevent a second run, and re-enabled only
             // on failure so the user can retry.
             install.Click += delegate { install.Enabled = false; try { Setup.Install(desktop.Checked); MessageBox.Show("Установка завершена. Запустите программу через ярлык. Она не запускается автоматически. При обновлении открытое окно остаётся без изменений; новая версия откроется после обычного перезапуска.", "Финансовый компас"); Close(); } catch (Exception ex) { install.Enabled = true; MessageBox.Show("Установка остановлена: " + ex.Message + "\nФинансовые данные не изменены.", "Финансовый компас", MessageBoxButtons.OK, MessageBoxIcon.Error); } };
