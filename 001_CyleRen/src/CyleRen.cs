@@ -138,10 +138,9 @@ namespace CyleRen {
       }
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
-      WindowsIdentity identity = WindowsIdentity.GetCurrent();
       // Installation is per-user. An elevated run would resolve LocalApplicationData and HKCU for
       // the elevated account, so it is refused.
-      if (new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)) {
+      if (new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) {
         MessageBox.Show("Установка и удаление выполняются для текущего пользователя без прав администратора. Запустите файл обычным способом.", Product.Name);
         return 1;
       }
