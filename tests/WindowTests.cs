@@ -133,9 +133,11 @@ namespace CyleRen.Tests
                 Assert.Equal(Canonical + "/app", window.Source);
 
                 window.On(() => window.Control<CheckBox>("Автоматически проверять и скачивать обновления").Checked = false);
-                Assert.Equal(0, Preference(@"Software\CyleRen", "AutoProgramUpdates"));
+                // Mono's registry can answer null while another thread of the process (the app's
+                // update check) has the same key open, so the stored value is waited for.
+                Support.Until(() => Equals(Preference(@"Software\CyleRen", "AutoProgramUpdates"), 0), "automatic updates to be stored as off");
                 window.On(() => window.Control<CheckBox>("Автоматически проверять и скачивать обновления").Checked = true);
-                Assert.Equal(1, Preference(@"Software\CyleRen", "AutoProgramUpdates"));
+                Support.Until(() => Equals(Preference(@"Software\CyleRen", "AutoProgramUpdates"), 1), "automatic updates to be stored as on");
                 window.Press("О программе");
                 Assert.Equal("Финансовый компас", window.Answer("OK"));
                 window.Press("Закрыть");
